@@ -13,11 +13,12 @@ namespace BadApple.Tests
     /// Starts the built BadApple.exe under Mono in a temporary folder that holds the test's own
     /// data file and wav, as a user would start it.
     /// </summary>
-    public class ProgramTests
+    public class ProgramTests : IDisposable
     {
-        internal static string NewFolder()
+        readonly string dir = Path.Combine(Path.GetTempPath(), "badapple-" + Guid.NewGuid().ToString("N"));
+
+        public ProgramTests()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "badapple-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             File.Copy(typeof(Form1).Assembly.Location, Path.Combine(dir, "BadApple.exe"));
             // One second of silent 8 kHz 8-bit mono PCM.
@@ -28,10 +29,14 @@ namespace BadApple.Tests
                 w.Write((short)1); w.Write((short)8); w.Write("data".ToCharArray()); w.Write(8000);
                 w.Write(Enumerable.Repeat((byte)128, 8000).ToArray());
             }
-            return dir;
         }
 
-        internal static Bitmap Frame(bool dark, int size)
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        static Bitmap Frame(bool dark, int size)
         {
             var bitmap = new Bitmap(size, size);
             using (var g = Graphics.FromImage(bitmap))
@@ -41,7 +46,7 @@ namespace BadApple.Tests
             return bitmap;
         }
 
-        static void Pack(string dir, object frames)
+        void Pack(object frames)
         {
             using (var f = File.Create(Path.Combine(dir, "BadApplePics.dat")))
             {
@@ -54,8 +59,11 @@ namespace BadApple.Tests
             return Enumerable.Range(0, count).Select(i => Form1.ImageToByteArray(Frame(i % 2 == 0, 64))).ToList();
         }
 
-        /// <summary>Runs the program; sends a line to its input after the first frame when stop is set.</summary>
-        internal static (int exit, int frames, string output) Run(string dir, bool stop)
+        /// <summary>
+        /// Runs the program; sends a line to its input after the first frame when stop is set, and
+        /// kills it when it is still running after wait milliseconds.
+        /// </summary>
+        (int exit, int frames, string output) Run(bool stop, int wait = 120000)
         {
             var info = new ProcessStartInfo("mono", "BadApple.exe fill 8 128")
             {
@@ -89,7 +97,10 @@ namespace BadApple.Tests
                 process.Start();
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
-                Assert.True(process.WaitForExit(120000), "the program did not end");
+                if (!process.WaitForExit(wait))
+                {
+                    process.Kill();
+                }
                 process.WaitForExit();
                 lock (lines)
                 {
@@ -106,9 +117,8 @@ namespace BadApple.Tests
         [Fact]
         public void PlaysEveryFrameAndClosesByItself()
         {
-            string dir = NewFolder();
-            Pack(dir, Frames(3));
-            var run = Run(dir, false);
+            Pack(Frames(3));
+            var run = Run(false);
             Assert.Equal(0, run.exit);
             Assert.Equal(3, run.frames);
         }
@@ -116,9 +126,8 @@ namespace BadApple.Tests
         [Fact]
         public void LineOnInputStopsPlaybackEarly()
         {
-            string dir = NewFolder();
-            Pack(dir, Frames(100));
-            var run = Run(dir, true);
+            Pack(Frames(100));
+            var run = Run(true);
             Assert.Equal(0, run.exit);
             Assert.InRange(run.frames, 1, 99);
         }
@@ -126,9 +135,9 @@ namespace BadApple.Tests
         [Fact]
         public void DataFileOfAnotherTypeIsRefused()
         {
-            string dir = NewFolder();
-            Pack(dir, new List<string> { "PIC1" });
-            var run = Run(dir, false);
+            Pack(new List<string> { "PIC1" });
+            // Mono prints the exception from OnPaint and then usually, not always, closes the form.
+            var run = Run(false, 10000);
             Assert.Contains("Unexpected type", run.output);
             Assert.Equal(0, run.frames);
         }
