@@ -176,13 +176,14 @@ namespace BadApple
 
         private void Form1_Load(object sender, EventArgs e)
         {
-
+            if (!File.Exists(Application.StartupPath + "\\BadApplePics.dat"))
+                ImageSerialize();
         }
 
         private static void ImageSerialize()
         {
             var imagesBytes = new System.Collections.Generic.List<byte[]>();
-            string images_dir = @"F:\CSharp\Exercise\BadApple\BadApple\bin\Debug\BadAppleImages";
+            string images_dir = System.IO.Path.Combine(Application.StartupPath, "BadAppleImages");
             // Reads PIC1 through PIC3469; the order here is the playback order.
             for (int i = 1; i < 3470; i++)
             {
@@ -193,7 +194,10 @@ namespace BadApple
             }
 
             BinaryFormatter _BinaryFormatter = new BinaryFormatter();
-            _BinaryFormatter.Serialize(new FileStream(@"F:\CSharp\Exercise\BadApple\BadApple\bin\Debug\" + @"BadApplePics.dat", FileMode.Create), imagesBytes);
+            using (var fstreamserialize = new FileStream(Application.StartupPath + "\\BadApplePics.dat", FileMode.Create))
+            {
+                _BinaryFormatter.Serialize(fstreamserialize, imagesBytes);
+            }
         }
 
         private sealed class FrameListBinder : SerializationBinder

@@ -141,5 +141,32 @@ namespace BadApple.Tests
             Assert.Contains("Unexpected type", run.output);
             Assert.Equal(0, run.frames);
         }
+
+        [Fact]
+        public void FirstStartPacksTheImagesInPicOrder()
+        {
+            string images = Directory.CreateDirectory(Path.Combine(dir, "BadAppleImages")).FullName;
+            for (int i = 1; i < 3470; i++)
+            {
+                using (var frame = Frame(i % 2 == 1, 4))
+                {
+                    frame.Save(Path.Combine(images, "PIC" + i + ".jpg"), System.Drawing.Imaging.ImageFormat.Jpeg);
+                }
+            }
+            Assert.Equal(0, Run(true).exit);
+            List<byte[]> packed;
+            using (var f = File.OpenRead(Path.Combine(dir, "BadApplePics.dat")))
+            {
+                packed = (List<byte[]>)new BinaryFormatter().Deserialize(f);
+            }
+            Assert.Equal(3469, packed.Count);
+            for (int i = 0; i < packed.Count; i++)
+            {
+                using (var frame = new Bitmap(new MemoryStream(packed[i])))
+                {
+                    Assert.True(frame.GetPixel(1, 1).R < 128 == (i % 2 == 0), "frame " + (i + 1));
+                }
+            }
+        }
     }
 }
