@@ -80,6 +80,7 @@ namespace BadApple
                 }
             }
             bitmap.UnlockBits(bmpData);
+            bitmap.Dispose();
             return blackPoint;
         }
         private Image GetThumbnail(Image image, int width, int height)
@@ -99,13 +100,18 @@ namespace BadApple
         public static bool shouldContinue = true;
         private Bitmap ChangeSize(Bitmap image, int x, int y)
         {
-            return new Bitmap(GetThumbnail(image, x, y));
+            using (Image thumbnail = GetThumbnail(image, x, y))
+            {
+                return new Bitmap(thumbnail);
+            }
         }
         private void ShowImage(byte[] p, PaintEventArgs e)
         {
             System.Diagnostics.Stopwatch watcher = new System.Diagnostics.Stopwatch();
             watcher.Start();
-            bool[,] bp = CheckImageBlack(ByteArrayToImage(p));
+            Image frame = ByteArrayToImage(p);
+            bool[,] bp = CheckImageBlack(frame);
+            frame.Dispose();
             int width = bp.GetLength(0);
             int height = bp.GetLength(1);
             Bitmap bitmap = new Bitmap(Width, Height);
@@ -142,7 +148,10 @@ namespace BadApple
 
             // Draws onto a fresh window Graphics rather than e.Graphics, because the whole
             // playback loop runs inside a single OnPaint call.
-            CreateGraphics().DrawImage(bitmap, 0, 0);
+            using (Graphics window = CreateGraphics())
+            {
+                window.DrawImage(bitmap, 0, 0);
+            }
             graphic.Dispose();
             bitmap.Dispose();
             watcher.Stop();
@@ -157,14 +166,10 @@ namespace BadApple
         #region 公有方法
         public static Image ByteArrayToImage(byte[] iamgebytes)
         {
-            using (MemoryStream ms = new MemoryStream(iamgebytes))
-            {
-                // Returned while the stream is closed by the using block; GDI+ expects the stream
-                // to stay open for the image's lifetime, so the result should be used only
-                // briefly.
-                Image retImage = Image.FromStream(ms);
-                return retImage;
-            }
+            // The stream stays open for the image's lifetime, as GDI+ expects.
+            MemoryStream ms = new MemoryStream(iamgebytes);
+            Image retImage = Image.FromStream(ms);
+            return retImage;
         }
         public static byte[] ImageToByteArray(Image image)
         {

@@ -32,7 +32,7 @@ namespace BadApple
                 Marshal.Copy(data1.Scan0, buff1, 0, buff1.Length);
                 // buff2 is sized from data1.Stride; this relies on both bitmaps having the same
                 // width and format, so their strides match.
-                BitmapData data2 = bmp.LockBits(new System.Drawing.Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+                BitmapData data2 = bmp.LockBits(new System.Drawing.Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
                 byte[] buff2 = new byte[buff1.Length];
                 Marshal.Copy(data2.Scan0, buff2, 0, buff2.Length);
 
