@@ -164,10 +164,10 @@ namespace BadApple
         #endregion
 
         #region 公有方法
-        public static Image ByteArrayToImage(byte[] iamgebytes)
+        public static Image ByteArrayToImage(byte[] imageBytes)
         {
             // The stream stays open for the image's lifetime, as GDI+ expects.
-            MemoryStream ms = new MemoryStream(iamgebytes);
+            MemoryStream ms = new MemoryStream(imageBytes);
             Image retImage = Image.FromStream(ms);
             return retImage;
         }

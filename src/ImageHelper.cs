@@ -44,26 +44,26 @@ namespace BadApple
                     {
                         int thisIndex = y * data1.Stride + x * 4;
                         int thisGreenIndex = y * data1.Stride + x * 4 + 1;
-                        int thiseRedIndex = y * data1.Stride + x * 4 + 2;
+                        int thisRedIndex = y * data1.Stride + x * 4 + 2;
                         // A pixel counts as bright when its average exceeds 95; for example,
                         // channels 200, 100, 20 give 320 >> 2 = 80, which is dark.
-                        int flag1 = (GetAvg(buff1[thisIndex], buff1[thisGreenIndex], buff1[thiseRedIndex]) > 95) ? 255 : 0;
-                        int flag2 = (GetAvg(buff1[thisIndex + 1 * 4], buff1[thisGreenIndex + 1 * 4], buff1[thiseRedIndex + 1 * 4]) > 95) ? 255 : 0;
-                        int flag3 = (GetAvg(buff1[thisIndex + data1.Stride], buff1[thisGreenIndex + data1.Stride], buff1[thiseRedIndex + data1.Stride]) > 95) ? 255 : 0;
+                        int flag1 = (GetAvg(buff1[thisIndex], buff1[thisGreenIndex], buff1[thisRedIndex]) > 95) ? 255 : 0;
+                        int flag2 = (GetAvg(buff1[thisIndex + 1 * 4], buff1[thisGreenIndex + 1 * 4], buff1[thisRedIndex + 1 * 4]) > 95) ? 255 : 0;
+                        int flag3 = (GetAvg(buff1[thisIndex + data1.Stride], buff1[thisGreenIndex + data1.Stride], buff1[thisRedIndex + data1.Stride]) > 95) ? 255 : 0;
                         if (flag1 != flag2)
                         {
                             buff2[thisIndex] = lineColor.B;
                             buff2[thisGreenIndex] = lineColor.G;
-                            buff2[thiseRedIndex] = lineColor.R;
-                            // thiseRedIndex + 1 is the alpha byte of the same 32bpp pixel.
-                            buff2[thiseRedIndex + 1] = lineColor.A;
+                            buff2[thisRedIndex] = lineColor.R;
+                            // thisRedIndex + 1 is the alpha byte of the same 32bpp pixel.
+                            buff2[thisRedIndex + 1] = lineColor.A;
                         }
                         if (flag1 != flag3)
                         {
                             buff2[thisIndex] = lineColor.B;
                             buff2[thisGreenIndex] = lineColor.G;
-                            buff2[thiseRedIndex] = lineColor.R;
-                            buff2[thiseRedIndex + 1] = lineColor.A;
+                            buff2[thisRedIndex] = lineColor.R;
+                            buff2[thisRedIndex + 1] = lineColor.A;
                         }
                     }
                 }
