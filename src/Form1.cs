@@ -86,10 +86,10 @@ namespace BadApple
         private Image GetThumbnail(Image image, int width, int height)
         {
             Image.GetThumbnailImageAbort callback = new Image.GetThumbnailImageAbort(ThumbnailCallback);
-            Image pThumbnail = image.GetThumbnailImage(width, height, callback, IntPtr.Zero);
+            Image thumbnail = image.GetThumbnailImage(width, height, callback, IntPtr.Zero);
             // Disposes the source image; callers must not use it afterwards.
             image.Dispose();
-            return pThumbnail;
+            return thumbnail;
         }
 
         public bool ThumbnailCallback()
@@ -105,11 +105,11 @@ namespace BadApple
                 return new Bitmap(thumbnail);
             }
         }
-        private void ShowImage(byte[] p, PaintEventArgs e)
+        private void ShowImage(byte[] imageBytes, PaintEventArgs e)
         {
             System.Diagnostics.Stopwatch watcher = new System.Diagnostics.Stopwatch();
             watcher.Start();
-            Image frame = ByteArrayToImage(p);
+            Image frame = ByteArrayToImage(imageBytes);
             bool[,] bp = CheckImageBlack(frame);
             frame.Dispose();
             int width = bp.GetLength(0);
@@ -188,20 +188,20 @@ namespace BadApple
         private static void ImageSerialize()
         {
             var imagesBytes = new System.Collections.Generic.List<byte[]>();
-            string images_dir = System.IO.Path.Combine(Application.StartupPath, "BadAppleImages");
+            string imagesDir = System.IO.Path.Combine(Application.StartupPath, "BadAppleImages");
             // Reads PIC1 through PIC3469; the order here is the playback order.
             for (int i = 1; i < 3470; i++)
             {
-                string path = System.IO.Path.Combine(images_dir, @"PIC" + i + ".jpg");
+                string path = System.IO.Path.Combine(imagesDir, @"PIC" + i + ".jpg");
                 var image = Image.FromFile(path);
                 imagesBytes.Add(ImageToByteArray(image));
                 image.Dispose();
             }
 
-            BinaryFormatter _BinaryFormatter = new BinaryFormatter();
+            BinaryFormatter binaryFormatter = new BinaryFormatter();
             using (var fstreamserialize = new FileStream(Application.StartupPath + "\\BadApplePics.dat", FileMode.Create))
             {
-                _BinaryFormatter.Serialize(fstreamserialize, imagesBytes);
+                binaryFormatter.Serialize(fstreamserialize, imagesBytes);
             }
         }
 
