@@ -65,11 +65,9 @@ namespace BadApple
             {
                 for (int j = 0; j < width; j++)
                 {
-                    int colorGet = 3 * j;
-
                     // Only the red byte of each 24bpp pixel (B, G, R order) is tested against
                     // ColorThreshold; green and blue are ignored.
-                    if (rgbValue[i * bmpData.Stride + colorGet + 2] < ColorThreshold)
+                    if (rgbValue[i * bmpData.Stride + 3 * j + 2] < ColorThreshold)
                     {
                         blackPoint[j, i] = true;
                     }
@@ -168,8 +166,7 @@ namespace BadApple
         {
             // The stream stays open for the image's lifetime, as GDI+ expects.
             MemoryStream ms = new MemoryStream(imageBytes);
-            Image retImage = Image.FromStream(ms);
-            return retImage;
+            return Image.FromStream(ms);
         }
         public static byte[] ImageToByteArray(Image image)
         {
